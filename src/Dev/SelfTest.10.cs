@@ -59,7 +59,7 @@ namespace Sundial.Dev
         private IEnumerator SidesScene()
         {
             yield return Run(SetSky(12f, "Clear"));
-            yield return Run(FindSpot(distance: 24f, heading: 45f));
+            yield return Run(FindSpot(24f, 45f));
             Vector3 c = _spot;
             // The setting is saved and switched off before any piece is spawned, then put back
             // only after the last piece has been shot.

@@ -24,7 +24,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Sundial.Gameplay;
-using Sundial.Gameplay.Sky;
+using static Sundial.Gameplay.Sky;
 using Sundial.Visual;
 
 public partial class SelfTest : MonoBehaviour

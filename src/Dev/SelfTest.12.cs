@@ -105,7 +105,7 @@ namespace Sundial.Dev
                 // The hammer is put away before the screenshot is taken.
                 player.UnequipItem(Hammer(player), triggerEquipEffects: true);
                 yield return Wait(0.5f);
-                yield return Run(MainShot("h2_built_ground", Overview(circle)));
+                yield return Run(MainShot("h2_built_ground", Overview(circle, 200f, 11f, 6.5f)));
                 Remove(circle.gameObject);
 
                 // Hammered in again with the builder standing on the spot: the ghost has to be refused.
@@ -210,7 +210,7 @@ namespace Sundial.Dev
                             Check(Said("suncircle_msg_noground"), "hammer: the builder is told that the ground was left as it is");
                         player.UnequipItem(Hammer(player), triggerEquipEffects: true);
                         yield return Wait(.5f);
-                        yield return Run(MainShot($"h3_on_{floorName}", Overview(_placed)));
+                        yield return Run(MainShot($"h3_on_{floorName}", Overview(_placed, 200f, 11f, 6.5f)));
                         Remove(_placed.gameObject);
                     }
                 }

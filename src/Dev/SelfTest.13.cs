@@ -108,11 +108,11 @@ namespace Sundial.Dev
                 // Large debris is counted two frames after removal, before the 0.8 s wait.
                 int before = BigDebris(spot);
                 yield return Wait(0.8f);
-                List<string[]> pile = DropsNear(spot, 15f, prefab);
+                Dictionary<string, int> pile = DropsNear(spot, 15f, prefab);
                 // Each recipe requirement must match a pile entry on both item name and amount.
                 // The amount is compared as a string, so a requirement of 4 passes only against an
                 // entry reading "4".
-                bool allBack = prefab.m_resources.All(req => pile.Any(d => d[0] == req.m_resItem.m_name && d[1] == req.m_amount.ToString()));
+                bool allBack = prefab.m_resources.All(req => pile.Any(d => d.Key == req.m_resItem.m_name && d.Value.ToString() == req.m_amount.ToString()));
                 bool gone = built == null;
                 Check(handled && gone && allBack, "remove: " + name + " comes down with the hammer (" + handled + ", gone " + (built == null) + "), all materials back: " + string.Join(", ", prefab.m_resources.Select(r => r.m_resItem.m_name + "×" + r.m_amount)) + "; paid " + paid + " -> " + paidOfBuilding + "; said '" + string.Join("|", Messages) + "'");
                 Check(before == 0, "remove: " + name + " throws no big debris (" + before + " pieces over 2 m)");

@@ -231,7 +231,7 @@ namespace Sundial.Dev
 
             // Known matches the piece's m_name token, while InHammer below matches the prefab
             // name.
-            bool Known(string name) => player.m_knownRecipes.Contains(Piece(name).m_name);
+            bool Known(string name) => player.m_knownRecipes.Contains(PieceOf(name).m_name);
             // With no build piece list at all, every piece counts as missing from the hammer.
             bool InHammer(string name) => player.m_buildPieces != null
                 && player.m_buildPieces.m_availablePieces.Any(category => category.Any(piece => piece != null && piece.name == name));
@@ -251,7 +251,7 @@ namespace Sundial.Dev
             // The materials alone are made known first, so a piece that shows up now would not need its station.
             foreach (string name in AllPieces)
             {
-                Piece piece = Piece(name);
+                Piece piece = PieceOf(name);
                 foreach (Piece.Requirement requirement in piece.m_resources)
                     player.AddKnownItem(requirement.m_resItem.m_itemData);
                 player.UpdateKnownRecipesList();
@@ -263,7 +263,7 @@ namespace Sundial.Dev
             }
             foreach (string name in AllPieces)
             {
-                Piece piece = Piece(name);
+                Piece piece = PieceOf(name);
                 // The station is matched by prefab name, not by its m_name token.
                 Check(piece.m_craftingStation != null && piece.m_craftingStation.name == "piece_stonecutter",
                     $"unlock: {name} is built at the stonecutter ({piece.m_craftingStation?.name})");

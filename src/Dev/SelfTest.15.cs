@@ -11,8 +11,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Sundial.Gameplay;
-using Sundial.Terrain;
-using Sundial.UI;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
@@ -204,7 +202,7 @@ public partial class SelfTest : MonoBehaviour
 		// Feet and floor counts are taken before settling so they can be compared afterwards. A
 		// piece that failed to spawn gets Vector3.zero.
 		List<Vector3> feet = placed.Select(p => p.Piece != null ? p.Piece.transform.position : Vector3.zero).ToList();
-		List<int> floorsBefore = feet.Select(FloorPiecesUnder).ToList();
+		List<int> floorsBefore = feet.Select(FloorsNear).ToList();
 		// The wait ends after 45 s of game time or 80 s of real time, whichever comes first, so
 		// slowed game time cannot stall the test.
 		float deadline = Time.realtimeSinceStartup + 80f;
@@ -225,7 +223,7 @@ public partial class SelfTest : MonoBehaviour
 			// The height over the terrain uses the foot recorded before settling, not the piece's
 			// final position.
 			state += string.Format("; floor pieces under it {0} -> {1}, foot {2:0.00} m over the terrain",
-				floorsBefore[i], FloorPiecesUnder(feet[i]), feet[i].y - ZoneSystem.instance.GetGroundHeight(feet[i]));
+				floorsBefore[i], FloorsNear(feet[i]), feet[i].y - ZoneSystem.instance.GetGroundHeight(feet[i]));
 			if (mustStand)
 			{
 				Check(support != null, "support: " + what + " " + state);

@@ -299,7 +299,7 @@ namespace Sundial.Dev
 
         // The hammer is aimed the way the real hammer is used, then clicked through Valheim's own
         // TryPlacePiece; whatever it put down is handed back to the lane, wherever that lands.
-        private IEnumerator PlaceByHammer(Player p, string prefabName, Vector3 stand, Vector3 target, int rotation)
+        private IEnumerator PlaceByHammer(Player p, string prefabName, Vector3 stand, Vector3 target, int rotation = 0)
         {
             // Cleared first so a failed run leaves no result from the previous placement behind.
             _placed = null;

@@ -392,7 +392,7 @@ namespace Sundial.Gameplay
         /// numeral, the time phrase, the eykt (on unless configured off) and the 24-hour time (off
         /// unless configured on).
         /// </summary>
-        public static string ReadingLine(Sky.Reading r, bool rich)
+        public static string ReadingLine(Sky.Reading r, bool rich = false)
         {
             switch (r.State)
             {

@@ -8,7 +8,6 @@
  * the pile and a chalk guide. The dial members answer shadow queries in a frame whose origin is
  * the gnomon foot at paving level, turned by the shown yaw.
  */
-using Sundial.Compat;
 using Sundial.Core;
 using System;
 using System.Collections.Generic;

@@ -754,7 +754,7 @@ internal sealed class SundialModel : MonoBehaviour, IDialModel
         for (int i = 0; i < 64 && cur.Count > 0; i++)   // clip against each of the 64 walls in turn
         {
             float a0 = i * Mathf.PI * 2f / 64, a1 = (i + 1) * Mathf.PI * 2f / 64;
-            var c0 = new Vector2(Mathf.Cos(a0), Mathf.Sin(a0)) * r, c1 = new Vector2(Mathf.Cos(a1), Mathf.Sin(a1)) * r;
+            Vector2 c0 = new Vector2(Mathf.Cos(a0), Mathf.Sin(a0)) * r, c1 = new Vector2(Mathf.Cos(a1), Mathf.Sin(a1)) * r;
             var src = cur;
             // Writes always go to the buffer that is not being read: the hull arrives in ScratchA,
             // so the first wall writes ScratchB, the next ScratchA, and so on.
