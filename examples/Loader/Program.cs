@@ -17,6 +17,13 @@ System.Console.WriteLine("settings: " + SundialPlugin.Instance.Config.ConfigFile
 
 var menu = new GameObject("FejdStartup").AddComponent<FejdStartup>();   // vanilla prefabs, ObjectDB
 Engine.Step();
+if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("SUNDIAL_SELFTEST")))
+{
+    // The self-test loads its own world; the game runs until it quits.
+    for (int frame = 0; frame < 100000 && !Application.quitting; frame++) Engine.Step(0.05f);
+    System.Console.WriteLine("self-test finished: " + Application.quitting);
+    return;
+}
 menu.TransitionToMainScene();
 Engine.Step();                                      // Game.Start runs, with the plug-in's postfix
 

@@ -115,10 +115,9 @@ namespace UnityEngine
         {
             if (_active == value) return;
             bool was = activeInHierarchy;
+            if (was && !value) SleepTree(transform);
             _active = value;
-            bool now = activeInHierarchy;
-            if (!was && now) WakeTree(transform);
-            else if (was && !now) SleepTree(transform);
+            if (!was && activeInHierarchy) WakeTree(transform);
         }
 
         static void WakeTree(Transform t)
@@ -274,8 +273,11 @@ namespace UnityEngine
             for (Type t = src.GetType(); t != null && t != stop && t != typeof(object); t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.IsInitOnly || f.IsNotSerialized) continue;
-                    if (!f.IsPublic && f.GetCustomAttribute<SerializeField>() == null) continue;
+                    // The engine's own components keep all their state.
+                    bool engine = t.Namespace != null && t.Namespace.StartsWith("UnityEngine", StringComparison.Ordinal)
+                        && t != typeof(MonoBehaviour) && t != typeof(Behaviour);
+                    if (!engine && (f.IsInitOnly || f.IsNotSerialized)) continue;
+                    if (!engine && !f.IsPublic && f.GetCustomAttribute<SerializeField>() == null) continue;
                     if (Serializable(f.FieldType)) f.SetValue(dst, CopyValue(f.GetValue(src), map));
                 }
         }
