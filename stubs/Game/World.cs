@@ -302,6 +302,9 @@ internal static class Vanilla
         foreach (var item in new[] { "Stone", "Bronze", "BlackMarble", "Grausten", "Wood", "Flint" })
             list.Add(Item(item, item.ToLowerInvariant(), false));
         list.Add(Item("BronzeNails", "bronzenails", true));
+        var hammer = Item("Hammer", "hammer", false);
+        hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = hammer.AddComponent<PieceTable>();
+        list.Add(hammer);
         foreach (var (name, title) in new[] { ("piece_workbench", "$piece_workbench"), ("piece_stonecutter", "$piece_stonecutter"), ("forge", "$piece_forge") })
         {
             var station = Prefab(name);

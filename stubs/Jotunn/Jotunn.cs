@@ -287,6 +287,9 @@ namespace Jotunn.Managers
             if (piece?.PiecePrefab == null || _pieces.Any(p => p.PiecePrefab.name == piece.PiecePrefab.name)) return false;
             _pieces.Add(piece);
             ZNetScene.instance?.AddPrefab(piece.PiecePrefab);
+            // The piece goes into the build list of the tool its config names.
+            var table = ZNetScene.instance?.GetPrefab(piece.PieceTable)?.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_buildPieces;
+            table?.m_pieces.Add(piece.PiecePrefab);
             return true;
         }
 
