@@ -184,6 +184,22 @@ namespace Sundial.Tests
         }
 
         [Fact]
+        public void TheSelfTestRunsFromTheLoaderAndWritesItsReport()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "sundial-selftest-" + System.Guid.NewGuid().ToString("N"));
+            string config = new DirectoryInfo(System.AppContext.BaseDirectory).Parent.Name;
+            string loader = Path.GetFullPath(Path.Combine(System.AppContext.BaseDirectory, "../../../../examples/Loader/bin", config, "net10.0/Loader.dll"));
+            var start = new System.Diagnostics.ProcessStartInfo("dotnet", "\"" + loader + "\"") { WorkingDirectory = Directory.CreateDirectory(dir).FullName, RedirectStandardOutput = true };
+            start.Environment["SUNDIAL_SELFTEST"] = dir;
+            using (var run = System.Diagnostics.Process.Start(start))
+            {
+                run.StandardOutput.ReadToEnd();
+                Assert.True(run.WaitForExit(120000));
+            }
+            Assert.Contains("RESULT pass 1 fail 0", File.ReadAllText(Path.Combine(dir, "report.txt")));
+        }
+
+        [Fact]
         public void TextsComeInEnglishAndGerman()
         {
             try
