@@ -51,6 +51,12 @@ namespace Sundial.Tests
             var marble = PieceOf("piece_sundial_blackmarble");
             Assert.Equal("BlackMarble:12,Bronze:2", Recipe(marble));
             Assert.Equal("piece_stonecutter", marble.m_craftingStation.name);
+            // Each style's model is built for it: a revolved pedestal in that style's stone.
+            var pedestal = marble.GetComponentsInChildren<MeshFilter>(true).First(f => f.name == "pedestal");
+            Assert.True(pedestal.sharedMesh.vertexCount > 100);
+            Assert.Equal(0, pedestal.sharedMesh.triangles.Length % 3);
+            Assert.True(pedestal.sharedMesh.triangles.Max() < pedestal.sharedMesh.vertexCount);
+            Assert.Same(Sundial.Visual.StoneStyle.BlackMarble, Sundial.Visual.StoneStyle.Of(pedestal.GetComponent<MeshRenderer>().sharedMaterial));
             Assert.Equal("Stone:80,Bronze:4", Recipe(PieceOf("piece_suncircle")));
 
             Cfg.MarbleRecipe.Value = "Wood:5";
