@@ -95,6 +95,9 @@ namespace Sundial.Tests
         {
             var go = Host.Place(Pieces.SundialPrefab, new Vector3(4f, 0f, 4f));
             var dial = go.GetComponent<SundialPiece>();
+            // Its face is engraved from the plate art for this latitude.
+            var face = go.GetComponentsInChildren<MeshRenderer>(true).First(r => r.name == "face");
+            Assert.Equal("Sundial_PlateAlbedo_30.0", face.sharedMaterial.mainTexture.name);
             Cfg.ShowExactTime.Value = true;
             try
             {
