@@ -58,6 +58,14 @@ namespace Sundial.Tests
             Assert.True(pedestal.sharedMesh.triangles.Max() < pedestal.sharedMesh.vertexCount);
             Assert.Same(Sundial.Visual.StoneStyle.BlackMarble, Sundial.Visual.StoneStyle.Of(pedestal.GetComponent<MeshRenderer>().sharedMaterial));
             Assert.Equal("Stone:80,Bronze:4", Recipe(PieceOf("piece_suncircle")));
+            // A player who holds the hammer and knows grausten, bronze and the stonecutter finds the grausten dial in it.
+            var grausten = PieceOf("piece_sundial_grausten");
+            Host.Player.EquipItem(Host.Player.GetInventory().AddItem("Hammer", 1, 1, 0, 0, "", false));
+            foreach (var r in grausten.m_resources) Host.Player.AddKnownItem(r.m_resItem.m_itemData);
+            Host.Player.m_knownStations[grausten.m_craftingStation.m_name] = 1;
+            Host.Player.UpdateKnownRecipesList();
+            Host.Player.UpdateAvailablePiecesList();
+            Assert.Contains(grausten, Host.Player.GetBuildPieces());
 
             Cfg.MarbleRecipe.Value = "Wood:5";
             Cfg.MarbleStation.Value = "";
@@ -67,13 +75,14 @@ namespace Sundial.Tests
                 Assert.Equal("Wood:5", Recipe(marble));
                 Assert.Null(marble.m_craftingStation);
                 Assert.False(PieceOf("piece_suncircle_grausten").m_enabled);
-                Assert.DoesNotContain(PieceOf("piece_sundial_grausten"), Host.Player.GetBuildPieces());
+                Assert.DoesNotContain(grausten, Host.Player.GetBuildPieces());
             }
             finally
             {
                 Cfg.MarbleRecipe.Value = (string)Cfg.MarbleRecipe.DefaultValue;
                 Cfg.MarbleStation.Value = (string)Cfg.MarbleStation.DefaultValue;
                 Cfg.EnableGrausten.Value = true;
+                Host.Player.UnequipItem(Host.Player.GetRightItem());
             }
             Assert.True(PieceOf("piece_sundial_grausten").m_enabled);
         }
@@ -97,7 +106,7 @@ namespace Sundial.Tests
             var dial = go.GetComponent<SundialPiece>();
             // Its face is engraved from the plate art for this latitude.
             var face = go.GetComponentsInChildren<MeshRenderer>(true).First(r => r.name == "face");
-            Assert.Equal("Sundial_PlateAlbedo_30.0", face.sharedMaterial.mainTexture.name);
+            Assert.Equal("Sundial_PlateAlbedo_45.0", face.sharedMaterial.mainTexture.name);
             Cfg.ShowExactTime.Value = true;
             try
             {
@@ -169,8 +178,13 @@ namespace Sundial.Tests
             Assert.True(view.IsOpen);
             Assert.Equal(Lang.T("ring_swinging"), view.Line1);
             Engine.Run(4.5f);
-            Assert.StartsWith("The sun is in the west – ", view.Line2);
-            Assert.Contains("45°", view.Line3);
+            Assert.Equal("The spot of light stands at IX · III", view.Line1);
+            Assert.StartsWith("The sun is in the west – three o'clock", view.Line2);
+            Assert.Equal("", view.Line3);
+            var clear = EnvMan.instance.GetEnv("Clear");
+            clear.m_sunAngle = 60f;   // a sky of 30° north: the ring says it reads wrong there
+            try { Engine.Run(0.1f); Assert.Contains("45°", view.Line3); }
+            finally { clear.m_sunAngle = 45f; }
             Host.Player.UseItem(Host.Player.GetInventory(), item, true);
             Assert.False(view.IsOpen);
             Host.Player.GetInventory().RemoveItem(item);

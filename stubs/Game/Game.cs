@@ -84,7 +84,9 @@ public class ZDO
 public class ZNetView : MonoBehaviour
 {
     ZDO m_zdo;
-    void Awake() { m_zdo = new ZDO { m_owner = ZNet.LocalId }; }
+    /// <summary>Set while a placement ghost is made: its network objects get no ZDO.</summary>
+    public static bool m_forceDisableInit;
+    void Awake() { if (!m_forceDisableInit) m_zdo = new ZDO { m_owner = ZNet.LocalId }; }
     public bool IsValid() => m_zdo != null;
     void OnDestroy() { m_zdo = null; }
     public ZDO GetZDO() => m_zdo;
@@ -442,7 +444,7 @@ public class Player : Humanoid
     Vector3 m_lookDir = Vector3.forward;
     ItemDrop.ItemData m_rightItem;
     bool m_godMode;
-    readonly List<Piece> m_availablePieces = new List<Piece>();
+    readonly HashSet<string> m_knownMaterial = new HashSet<string>();
 
     void Awake()
     {
@@ -456,7 +458,7 @@ public class Player : Humanoid
     public void SetGodMode(bool on) => m_godMode = on;
     public void SetLookDir(Vector3 dir, float transitionTime = 0f) => m_lookDir = dir.normalized;
     public void UpdateEyeRotation() => m_eye.rotation = Quaternion.LookRotation(m_lookDir);
-    public void AddKnownItem(ItemDrop.ItemData item) { }
+    public void AddKnownItem(ItemDrop.ItemData item) => m_knownMaterial.Add(item.m_shared.m_name);
     public ItemDrop.ItemData GetRightItem() => m_rightItem;
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
@@ -487,7 +489,9 @@ public class Player : Humanoid
         if (m_placementGhost != null) Destroy(m_placementGhost);
         m_placementGhost = null;
         if (m_selected == null) return;
-        m_placementGhost = Instantiate(m_selected.gameObject);
+        ZNetView.m_forceDisableInit = true;
+        try { m_placementGhost = Instantiate(m_selected.gameObject); }
+        finally { ZNetView.m_forceDisableInit = false; }
         m_placementGhost.name = m_selected.gameObject.name;
         m_placementGhost.SetActive(false);
     }
@@ -558,22 +562,30 @@ public class Player : Humanoid
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) =>
         MessageHud.instance?.ShowMessage(type, msg);
 
+    // A recipe or piece becomes known once its station and all its materials are; known ones stay known.
+    bool Knows(Piece.Requirement[] reqs, CraftingStation station) =>
+        (station == null || m_knownStations.ContainsKey(station.m_name))
+        && reqs.All(r => r.m_resItem == null || m_knownMaterial.Contains(r.m_resItem.m_itemData.m_shared.m_name));
+
     public void UpdateKnownRecipesList()
     {
-        m_knownRecipes.Clear();
         if (ObjectDB.instance == null) return;
         foreach (var r in ObjectDB.instance.m_recipes)
-            if (r != null && r.m_enabled && r.m_item != null) m_knownRecipes.Add(r.m_item.m_itemData.m_shared.m_name);
+            if (r != null && r.m_enabled && r.m_item != null && Knows(r.m_resources, r.m_craftingStation)) m_knownRecipes.Add(r.m_item.m_itemData.m_shared.m_name);
+        foreach (var item in ObjectDB.instance.m_items)
+            foreach (var go in item.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_buildPieces?.m_pieces ?? new List<GameObject>())
+                if (go.GetComponent<Piece>() is Piece p && p.m_enabled && Knows(p.m_resources, p.m_craftingStation)) m_knownRecipes.Add(p.m_name);
     }
     public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
 
+    /// <summary>Fills the held tool's build menu with its enabled pieces that are known (all of them without placement cost).</summary>
     public void UpdateAvailablePiecesList()
     {
-        m_availablePieces.Clear();
-        foreach (var p in PieceManager.Instance.Pieces)
-            if (p.Piece != null && p.Piece.m_enabled) m_availablePieces.Add(p.Piece);
+        if (m_buildPieces == null) return;
+        m_buildPieces.m_availablePieces[0] = m_buildPieces.m_pieces.Select(go => go.GetComponent<Piece>())
+            .Where(p => p != null && p.m_enabled && (m_noPlacementCost || m_knownRecipes.Contains(p.m_name))).ToList();
     }
-    public List<Piece> GetBuildPieces() => m_availablePieces;
+    public List<Piece> GetBuildPieces() => m_buildPieces?.m_availablePieces[0];
 
     /// <summary>Builds a piece as the game's placement does: a networked copy of its prefab at the spot.</summary>
     public GameObject PlacePiece(Piece piece, Vector3 pos, Quaternion rot)

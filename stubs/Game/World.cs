@@ -11,7 +11,7 @@ using UnityEngine;
 public class EnvSetup
 {
     public string m_name = "";
-    public float m_sunAngle = 60f;
+    public float m_sunAngle = 45f;
     public bool m_alwaysDark;
     public float m_lightIntensityDay = 1.2f;
     public float m_lightIntensityNight = 0.2f;
@@ -329,6 +329,11 @@ internal static class Vanilla
             typeof(WearNTear).GetField("m_" + state).SetValue(wear, look);
         }
         list.Add(pillar);
+        var ward = Prefab("guard_stone");
+        ward.AddComponent<ZNetView>();
+        ward.AddComponent<Piece>().m_name = "$piece_guardstone";
+        ward.AddComponent<PrivateArea>();
+        list.Add(ward);
         return list;
     }
 
