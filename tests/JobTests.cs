@@ -182,9 +182,10 @@ namespace Sundial.Tests
             Assert.StartsWith("The sun is in the west – three o'clock", view.Line2);
             Assert.Equal("", view.Line3);
             var clear = EnvMan.instance.GetEnv("Clear");
+            float sunAngle = clear.m_sunAngle;
             clear.m_sunAngle = 60f;   // a sky of 30° north: the ring says it reads wrong there
             try { Engine.Run(0.1f); Assert.Contains("45°", view.Line3); }
-            finally { clear.m_sunAngle = 45f; }
+            finally { clear.m_sunAngle = sunAngle; }
             Host.Player.UseItem(Host.Player.GetInventory(), item, true);
             Assert.False(view.IsOpen);
             Host.Player.GetInventory().RemoveItem(item);
