@@ -161,7 +161,7 @@ namespace Sundial.Dev
                 if (view == null || !view.IsOpen) { _report.Add("ring " + at.ToString("00.00") + "h: VIEW NOT OPEN"); continue; }
                 yield return new WaitForSecondsRealtime(0.6f);
                 string season = view.Line1;
-                if (shot == 0) yield return StartCoroutine(Shot("r0_swinging"));
+                if (i == 0) yield return StartCoroutine(Shot("r0_swinging"));
                 yield return new WaitForSecondsRealtime(4.4f);
                 // expect is only logged; both it and the reading assume 45 degrees.
                 double expect = RingMath.SpotAngle(RingMath.SunAltitude(at, 45));

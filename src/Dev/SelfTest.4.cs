@@ -198,9 +198,9 @@ namespace Sundial.Dev
             var dial = PlaceDial(basePos, 0, "piece_sundial");
             var turned = PlaceDial(basePos + new Vector3(2.2f, 0, 0), 35f, "piece_sundial");
             yield return new WaitForSecondsRealtime(1.5f);
-            // Checked only after the 1.5 s wait; when either dial is null the coroutine ends here,
-            // before `Flush` is reached.
-            if (dial == null || turned == null) { _report.Add("dial: could not place"); yield break; }
+            // Checked only after the 1.5 s wait; when either dial is null the coroutine writes the
+            // report and ends here.
+            if (dial == null || turned == null) { _report.Add("dial: could not place"); Flush(); yield break; }
 
             // Stand-off point 5.5 m along +X and 3.5 m along -Z from the first dial, 5 cm above
             // the ground.

@@ -56,7 +56,7 @@ namespace Sundial.Dev
             yield return new WaitForSecondsRealtime(4f);
             // The small dial and the four-second wait still happen when the circle failed to
             // place.
-            if (c == null) { _report.Add("circle: could not place"); yield break; }
+            if (c == null) { _report.Add("circle: could not place"); if (small != null) ZNetScene.instance.Destroy(small.gameObject); Flush(); yield break; }
 
             // Moves the player outside the 4.6 m sampling ring, 5 cm above the ground. Both the
             // transform and the rigidbody are set and the velocity is zeroed, so physics neither
@@ -202,7 +202,7 @@ namespace Sundial.Dev
 
             if (small != null)
             {
-                float smallSide = small.transform.position.y + 1.13275f - small.transform.position.y;
+                float smallSide = small.Model.SurfaceToWorld(Vec3.Zero).y - small.transform.position.y;
                 _report.Add($"small dial beside it: plate at {smallSide:0.00} m");
             }
             if (small != null) ZNetScene.instance.Destroy(small.gameObject);

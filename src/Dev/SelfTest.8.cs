@@ -254,7 +254,7 @@ namespace Sundial.Dev
             Vector3 spawn = Ground(at + new Vector3(0f, 0f, 7f));
             spawn.y += 0.8f;
             SundialPiece circle = Spawn("piece_suncircle", spawn, 0f)?.GetComponent<SundialPiece>();
-            if (dial == null || circle == null) yield break;
+            if (dial == null || circle == null) { Cfg.LevelGround.Value = level; Cfg.AutoAlign.Value = auto; yield break; }
 
             // WearNTear is switched off on both pieces before the wait.
             foreach (SundialPiece n in new[] { dial, circle })

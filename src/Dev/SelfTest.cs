@@ -157,7 +157,7 @@ namespace Sundial.Dev
                 var on = Spawn(combo[0], home, 0);
                 yield return Wait(bigA ? 6f : 1.5f);
                 yield return Run(Select(p, combo[1]));
-                if (!_selected || on == null) continue;
+                if (!_selected || on == null) { Remove(on); continue; }
                 var targets = SnapPointsOf(on);
                 var good = 0;
                 var valid = 0;

@@ -902,6 +902,7 @@ namespace Sundial.Visual
             {
                 _shownYaw = target;
                 SetAll(mayRise ? 1f : 0f);
+                _riseClock = 0f;
             }
             else
             {
