@@ -69,16 +69,16 @@ namespace Sundial
             // The casts make these reference comparisons against the StoneStyle instances; every
             // style other than BlackMarble and Grausten, Granite included, falls through to the
             // default entries.
-            if ((object)s == StoneStyle.BlackMarble) return (circle ? Cfg.MarbleCircleRecipe : Cfg.MarbleRecipe).Value;
-            if ((object)s == StoneStyle.Grausten) return (circle ? Cfg.GraustenCircleRecipe : Cfg.GraustenRecipe).Value;
+            if (s == StoneStyle.BlackMarble) return (circle ? Cfg.MarbleCircleRecipe : Cfg.MarbleRecipe).Value;
+            if (s == StoneStyle.Grausten) return (circle ? Cfg.GraustenCircleRecipe : Cfg.GraustenRecipe).Value;
             return (circle ? Cfg.CircleRecipe : Cfg.Recipe).Value;
         }
         private static string StationFor(StoneStyle s, bool circle)
         {
             // Black marble and grausten use one station for both the dial and the circle; the
             // other styles have separate dial and circle stations.
-            if ((object)s == StoneStyle.BlackMarble) return Cfg.MarbleStation.Value;
-            if ((object)s == StoneStyle.Grausten) return Cfg.GraustenStation.Value;
+            if (s == StoneStyle.BlackMarble) return Cfg.MarbleStation.Value;
+            if (s == StoneStyle.Grausten) return Cfg.GraustenStation.Value;
             return (circle ? Cfg.CircleStation : Cfg.Station).Value;
         }
         /// <summary>Copy the configured recipe and station onto a live piece prefab.</summary>
@@ -144,8 +144,8 @@ namespace Sundial
             // The sun-circle switch overrides the style switches for circles; Granite and any
             // other unlisted style stays enabled unless that switch blocks it.
             if (circle && !Cfg.EnableSunCircle.Value) return false;
-            if ((object)s == StoneStyle.BlackMarble) return Cfg.EnableBlackMarble.Value;
-            if ((object)s == StoneStyle.Grausten) return Cfg.EnableGrausten.Value;
+            if (s == StoneStyle.BlackMarble) return Cfg.EnableBlackMarble.Value;
+            if (s == StoneStyle.Grausten) return Cfg.EnableGrausten.Value;
             return true;
         }
         /// <summary>
@@ -223,13 +223,13 @@ namespace Sundial
                     Mats.Style = style;
                     SundialModel dial = SundialModel.Create(45d);
                     Sprite icon = RenderIcon(dial.gameObject, Quaternion.Euler(-38f, 155f, 0f));
-                    if ((object)style == StoneStyle.Granite) Icon = icon;
+                    if (style == StoneStyle.Granite) Icon = icon;
                     Dials[style] = Register(style.Suffixed(SundialPrefab), "$" + style.Suffixed(SundialPrefab),
                         "$piece_sundial_desc", style, icon, dial.gameObject, false);
 
                     SunCircleModel circle = SunCircleModel.Create(45d);
                     icon = RenderIcon(circle.gameObject, Quaternion.Euler(-24f, 160f, 0f));
-                    if ((object)style == StoneStyle.Granite) CircleIcon = icon;
+                    if (style == StoneStyle.Granite) CircleIcon = icon;
                     Circles[style] = Register(style.Suffixed(CirclePrefab), "$" + style.Suffixed(CirclePrefab),
                         "$piece_suncircle_desc", style, icon, circle.gameObject, true);
                 }
@@ -502,7 +502,7 @@ namespace Sundial
             Piece mine = self != null ? self.GetComponent<Piece>() : null;
             // The box is centred half a metre below the spot with half-extents of 9.24 by 3.5 by
             // 9.24, so it covers from 4 m below to 3 m above the spot.
-            foreach (Collider c in Physics.OverlapBox(at + Vector3.down * (float)0.5, new Vector3(span, 3.5f, span), Quaternion.identity, LayerMask.GetMask("piece", "piece_nonsolid"), QueryTriggerInteraction.Ignore))
+            foreach (Collider c in Physics.OverlapBox(at + Vector3.down * 0.5f, new Vector3(span, 3.5f, span), Quaternion.identity, LayerMask.GetMask("piece", "piece_nonsolid"), QueryTriggerInteraction.Ignore))
             {
                 Piece p = c.GetComponentInParent<Piece>();
                 if (p == null || p == mine) continue;
@@ -532,7 +532,7 @@ namespace Sundial
             // The access check is only passed in when there is a local player; otherwise the plan
             // receives null for it.
             if (Player.m_localPlayer != null) free = delegate (double r) { return PrivateArea.CheckAccess(at, (float)r, false, true); };
-            Sundial.Core.GroundPlan.Result result = Sundial.Core.GroundPlan.Choose(reaches, PaintRadius, SmoothRadius, 4.42f, Neighbours(circle, at), nearest, free);
+            Sundial.Core.GroundPlan.Result result = Sundial.Core.GroundPlan.Choose(reaches, PaintRadius, SmoothRadius, SunCircleModel.PavingRadius, Neighbours(circle, at), nearest, free);
             // The plan text gains the nearest piece's name and distance, for example ", nearest
             // built wood_wall 3.2 m", unless nothing was found.
             LastGroundPlan = result + (double.IsInfinity(nearest) ? "" : string.Format(", nearest built {0} {1:0.0} m", what, nearest));
