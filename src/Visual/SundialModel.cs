@@ -376,7 +376,7 @@ internal sealed class SundialModel : MonoBehaviour, IDialModel
             float phi = (float)Latitude * Mathf.Deg2Rad;
             // The returned point lies at the full StyleLength along the tilt from the foot, the
             // same point GnomonMesh uses for the tip, not at NodusDistance.
-            return Plate.TransformPoint(new Vector3(0f, Mathf.Sin(phi) * StyleLength, -0.1125f + Mathf.Cos(phi) * StyleLength));
+            return Plate.TransformPoint(new Vector3(0f, Mathf.Sin(phi) * StyleLength, DialFace.FootZ + Mathf.Cos(phi) * StyleLength));
         }
     }
 
@@ -387,7 +387,7 @@ internal sealed class SundialModel : MonoBehaviour, IDialModel
         Bind();
         // Surface points are lifted 0.0025 above the face, the same height the shadow vertices
         // use, and shifted by the foot's z so the surface origin is the gnomon foot.
-        return Plate.TransformPoint(new Vector3((float)p.X, (float)p.Y + 0.0025f, (float)p.Z + -0.1125f));   // Plate-local world
+        return Plate.TransformPoint(new Vector3((float)p.X, (float)p.Y + 0.0025f, (float)p.Z + DialFace.FootZ));   // Plate-local world
     }
 
     /// <summary>Whether a surface point lies on the plate's usable disc.</summary>
@@ -396,7 +396,7 @@ internal sealed class SundialModel : MonoBehaviour, IDialModel
         // Undoes the foot offset to measure from the plate centre: a point at X 0.2, Z 0.3 gives z
         // 0.1875 and 0.0752 ≤ 0.0812 (0.285²), so it is on the plate; at X 0.25 the sum is 0.0977
         // and it is not.
-        double z = p.Z + -0.1125f;
+        double z = p.Z + DialFace.FootZ;
         double r = 0.285f;
         return p.X * p.X + z * z <= r * r;
     }
@@ -418,7 +418,7 @@ internal sealed class SundialModel : MonoBehaviour, IDialModel
         {
             // The × arms reach 0.009 each way from the mark, drawn at 0.0058 so they sit above the
             // ring at 0.0042 and the shadow at 0.0025.
-            var c = new Vector3((float)m.X, 0.0058f, (float)m.Z + -0.1125f);
+            var c = new Vector3((float)m.X, 0.0058f, (float)m.Z + DialFace.FootZ);
             Stroke(mb, c + new Vector3(-0.009f, 0f, -0.009f), c + new Vector3(0.009f, 0f, 0.009f), 0.0026f);
             Stroke(mb, c + new Vector3(-0.009f, 0f, 0.009f), c + new Vector3(0.009f, 0f, -0.009f), 0.0026f);
         }
@@ -428,7 +428,7 @@ internal sealed class SundialModel : MonoBehaviour, IDialModel
             // first mark; the height difference is dropped.
             var toMark = marks[0] - centre;
             float r = (float)new Vec3(toMark.X, 0, toMark.Z).Length;
-            var c = new Vector3((float)centre.X, 0.0042f, (float)centre.Z + -0.1125f);
+            var c = new Vector3((float)centre.X, 0.0042f, (float)centre.Z + DialFace.FootZ);
             const int segs = 96;
             for (int i = 0; i < segs; i++)
             {
@@ -516,7 +516,7 @@ internal sealed class SundialModel : MonoBehaviour, IDialModel
 
     private static Mesh GnomonMesh(float phi, float length)
     {
-        float cap = -0.1125f;            // plate-local Z of the gnomon foot
+        float cap = DialFace.FootZ;            // plate-local Z of the gnomon foot
         Vector3 foot = new(0f, 0f, cap);
         Vector3 nodus = new(0f, Mathf.Sin(phi) * length, cap + Mathf.Cos(phi) * length);
         // The plate point straight below the tip, where the gnomon's lower edge closes.
@@ -686,7 +686,7 @@ internal sealed class SundialModel : MonoBehaviour, IDialModel
 
     private static Vector3[] GnomonHull(float phi, float length)
     {
-        float cap = -0.1125f;
+        float cap = DialFace.FootZ;
         Vector3 nodus = new(0f, Mathf.Sin(phi) * length, cap + Mathf.Cos(phi) * length);
         // The centre of the nodus ball, at half the style length.
         float shaftLength = length * 0.5f; var shaftCap = new Vector3(0f, Mathf.Sin(phi) * shaftLength, cap + Mathf.Cos(phi) * shaftLength);
