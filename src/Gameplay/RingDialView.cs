@@ -420,7 +420,7 @@ namespace Sundial.Gameplay
             // A latitude more than 1.5° from 45 shows the third line. The reading below assumes
             // 45° throughout.
             _line3.text = Math.Abs(lat - 45.0) > 1.5
-                ? Lang.T("ring_wrong_sky", Mathf.RoundToInt(MaxSeconds)) : "";
+                ? Lang.T("ring_wrong_sky", 45) : "";
 
             // The four no-light states end the reading here, with one message and an empty second
             // line.
