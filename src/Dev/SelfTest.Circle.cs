@@ -25,8 +25,8 @@ namespace Sundial.Dev
     {
         /// <summary>
         /// Places the circle and reads its state, then marks the shadow at chosen hours and
-        /// compares the readings with the true time. If placement fails, it returns before the
-        /// Flush and the cleanup at the end.
+        /// compares the readings with the true time. If placement fails, it removes the small dial
+        /// and writes the report before it returns.
         /// </summary>
         private IEnumerator CircleTest()
         {
